@@ -9,7 +9,11 @@ namespace RallaDex;
 /// <summary>Progress shown on the tool's own card: "Downloading 42%" and so on.</summary>
 /// <param name="Done">bytes so far</param>
 /// <param name="Total">0 when the size is unknown</param>
-public sealed record InstallProgress(string Phase, long Done, long Total);
+public sealed record InstallProgress(string Stage, long Done, long Total)
+{
+    /// <summary>Done of Total, from 0 to 1; negative while the size is unknown.</summary>
+    public double Fraction => Total > 0 ? (double)Done / Total : -1;
+}
 
 /// <summary>
 /// Lays each tool into its own folder under the Hub. Hub.json records what's there, so it keeps
