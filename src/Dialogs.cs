@@ -28,15 +28,15 @@ public static class Dialogs
             SizeToContent = SizeToContent.Height,
             ResizeMode = ResizeMode.NoResize,
             ShowInTaskbar = false,
-            WindowStartupLocation = owner!.IsVisible
+            WindowStartupLocation = owner?.IsVisible == true
                 ? WindowStartupLocation.CenterOwner
                 : WindowStartupLocation.CenterScreen,
             Style = Ui.Style("LorvarelWindow"),
             Background = Ui.Res("Panel"),
         };
-        // Owner is assigned only when the owner is visible: WPF rejects an owner that hasn't been
-        // shown, and CenterOwner needs one to centre on.
-        if (owner.IsVisible) window.Owner = owner;
+        // Owner is assigned only when there is one and it is visible: WPF rejects an owner that
+        // hasn't been shown, and CenterOwner needs one to centre on.
+        if (owner?.IsVisible == true) window.Owner = owner;
         Native.DarkTitleBar(window);
         return window;
     }

@@ -153,7 +153,7 @@ public static class Installer
             // ResponseHeadersRead streams the body instead of buffering it all, so hashing and
             // progress follow the bytes as they arrive.
             response = await Catalogs.Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
-            response.EnsureSuccessStatusCode();
+            if (!response.IsSuccessStatusCode) { response.Dispose(); response.EnsureSuccessStatusCode(); }
             total = response.Content.Headers.ContentLength ?? expected;
             source = await response.Content.ReadAsStreamAsync(ct);
         }
