@@ -296,13 +296,13 @@ public static class Dialogs
         };
         btnSave.Click += (_, _) =>
         {
-            var id = source.Text.Trim();
+            var entered = source.Text.Trim();
             // The built-in website address is stored as null, as is an empty entry ("  " trims to
             // ""). The box at construction turns null or blank back into that address, so "unset"
             // and "website" read the same.
-            state.CatalogSource = id.Length == 0
-                                  || id == "https://lorvarel-studios.example/tools/catalog.json"
-                ? null : id;
+            state.CatalogSource = entered.Length == 0
+                                  || entered == "https://lorvarel-studios.example/tools/catalog.json"
+                ? null : entered;
             state.DesktopShortcuts = shortcuts.IsChecked == true;
             // State is saved before DialogResult is set, so Settings returns true only after Save
             // has run.
