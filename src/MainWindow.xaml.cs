@@ -91,19 +91,19 @@ public partial class MainWindow : Window
 
     async void Command(ToolView v, ToolCommand command)
     {
-        var f = v.Installed;
+        var installed = v.Installed;
         try
         {
             switch (command)
             {
                 // Get, Update and Repair: the same labels Ui.ActionButton chose.
                 case ToolCommand.Action when v.Status is ToolStatus.Get or ToolStatus.Update
-                        || v.Status == ToolStatus.Broken && f is { Linked: false } && v.Info?.Downloadable == true:
+                        || v.Status == ToolStatus.Broken && installed is { Linked: false } && v.Info?.Downloadable == true:
                     await InstallAsync(v);
                     break;
                 // "Run" and "Open again". A no to Windows' own question needs no word from us.
                 case ToolCommand.Action when v.Status == ToolStatus.Installed:
-                    Installer.Launch(f!);
+                    Installer.Launch(installed!);
                     break;
                 // "Link my copy…", "Find it…" and "Change link…".
                 case ToolCommand.Action when v.Status is ToolStatus.Link or ToolStatus.Broken:
@@ -114,22 +114,22 @@ public partial class MainWindow : Window
                     if (_jobs.TryGetValue(v.Id, out var job)) job.Cancel.Cancel();
                     break;
                 case ToolCommand.OpenFolder:
-                    Native.Open(f!.Folder);
+                    Native.Open(installed!.Folder);
                     break;
                 case ToolCommand.Shortcut:
-                    if (f!.Shortcut != null && File.Exists(f.Shortcut)) { File.Delete(f.Shortcut); f.Shortcut = null; }
-                    else if ((f.Shortcut = Installer.MakeShortcut(f)) == null)
-                        Dialogs.Info(this, "No shortcut", "Windows wouldn't make a desktop shortcut for " + f.Name + ".");
+                    if (installed!.Shortcut != null && File.Exists(installed.Shortcut)) { File.Delete(installed.Shortcut); installed.Shortcut = null; }
+                    else if ((installed.Shortcut = Installer.MakeShortcut(installed)) == null)
+                        Dialogs.Info(this, "No shortcut", "Windows wouldn't make a desktop shortcut for " + installed.Name + ".");
                     _state.Save();
                     break;
-                case ToolCommand.Remove when f!.Linked:
-                    if (Dialogs.Confirm(this, "Unlink " + f.Name + "?",
-                            "The Hub forgets where " + f.Name + " is. The program itself stays on this PC.", "Unlink"))
-                        Installer.Uninstall(f, _state);
+                case ToolCommand.Remove when installed!.Linked:
+                    if (Dialogs.Confirm(this, "Unlink " + installed.Name + "?",
+                            "The Hub forgets where " + installed.Name + " is. The program itself stays on this PC.", "Unlink"))
+                        Installer.Uninstall(installed, _state);
                     break;
                 case ToolCommand.Remove:
-                    var (yes, purge) = Dialogs.Uninstall(this, f.Name, Installer.FindLeftovers(f).Select(l => l.Description).ToList());
-                    if (yes) ShowStuck(Installer.Uninstall(f, _state, purge));
+                    var (yes, purge) = Dialogs.Uninstall(this, installed.Name, Installer.FindLeftovers(installed).Select(l => l.Description).ToList());
+                    if (yes) ShowStuck(Installer.Uninstall(installed, _state, purge));
                     break;
             }
         }

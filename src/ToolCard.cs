@@ -169,8 +169,8 @@ public sealed class ToolCard : Border
     private ContextMenu? BuildMenu()
     {
         var v = _view;
-        var f = v.Installed;
-        if (f == null || v.Job != null) return null;
+        var installed = v.Installed;
+        if (installed == null || v.Job != null) return null;
         var menu = new ContextMenu();
         void Add(string label, ToolCommand cmd, bool enabled = true)
         {
@@ -179,18 +179,18 @@ public sealed class ToolCard : Border
             menu.Items.Add(item);
         }
         // Keep this in step with the Broken label in Ui.ActionButton.
-        var main = v.Status switch { ToolStatus.Update => "Update", ToolStatus.Broken => (f.Linked || v.Info?.Downloadable != true) ? "Find it…" : "Repair", _ => "Run" };
+        var main = v.Status switch { ToolStatus.Update => "Update", ToolStatus.Broken => (installed.Linked || v.Info?.Downloadable != true) ? "Find it…" : "Repair", _ => "Run" };
         Add(main, ToolCommand.Action);
         menu.Items.Add(new Separator());
         // Disabled, not hidden, when the folder is gone.
-        Add("Open folder", ToolCommand.OpenFolder, Directory.Exists(f.Folder));
+        Add("Open folder", ToolCommand.OpenFolder, Directory.Exists(installed.Folder));
         // One command both adds and removes. The label follows whether the recorded shortcut file
         // still exists.
-        if (Installer.Exists(f)) Add(f.Shortcut != null && File.Exists(f.Shortcut) ? "Remove desktop shortcut" : "Add desktop shortcut", ToolCommand.Shortcut);
-        if (f.Linked) Add("Change link…", ToolCommand.Relink);
+        if (Installer.Exists(installed)) Add(installed.Shortcut != null && File.Exists(installed.Shortcut) ? "Remove desktop shortcut" : "Add desktop shortcut", ToolCommand.Shortcut);
+        if (installed.Linked) Add("Change link…", ToolCommand.Relink);
         menu.Items.Add(new Separator());
         // Remove serves both unlinking and uninstalling.
-        Add(f.Linked ? "Unlink" : "Uninstall…", ToolCommand.Remove);
+        Add(installed.Linked ? "Unlink" : "Uninstall…", ToolCommand.Remove);
         return menu;
     }
 
